@@ -16,7 +16,10 @@ public static class StandIn
 
     public static WebApplication Build(string[] args)
     {
-        WebApplication app = WebApplication.CreateBuilder(args).Build();
+        WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+        // The stores' names as they write them (e.g. Xbox's "Token"), not camel-cased.
+        builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
+        WebApplication app = builder.Build();
         JsonNode data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "accounts.json")))!;
         int pageSize = (int)data["pageSize"]!;
         MapSteam(app, data["steam"]!);

@@ -33,9 +33,9 @@ public static class Http
     public static Task<JsonElement> PostFormAsync(string url, IEnumerable<KeyValuePair<string, string>> form, CancellationToken ct, string? authorization = null) =>
         SendJsonAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = new FormUrlEncodedContent(form) }, ct, authorization);
 
-    /// <summary>POSTs a JSON body and reads the JSON answer.</summary>
+    /// <summary>POSTs a JSON body, its property names as written, and reads the JSON answer.</summary>
     public static Task<JsonElement> PostJsonAsync(string url, object body, CancellationToken ct) =>
-        SendJsonAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) }, ct, null);
+        SendJsonAsync(new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body, options: JsonSerializerOptions.Default) }, ct, null);
 
     /// <summary>Sends a request with optional Authorization and extra headers and reads its JSON answer.</summary>
     public static async Task<JsonElement> SendJsonAsync(HttpRequestMessage request, CancellationToken ct, string? authorization,
