@@ -81,3 +81,8 @@ public partial class App : Application
         e.Handled = true;
     }
 }
+
+/// <summary>
+/// System comes first, so it is the default value of an unset AppTheme.
+/// </summary>
+public enum AppTheme { System, Light, Dark }

@@ -74,7 +74,7 @@ public partial class GameProfileWindow
 
 	private void UpdateHideButton()
 	{
-		Icon.SetGlyph(HideButton, IsHidden ? "\uE890" : "\uED1A");
+		Showcase.App.Icon.SetGlyph(HideButton, IsHidden ? "\uE890" : "\uED1A");
 		HideButton.Content = (IsHidden ? "Unhide" : "Hide")
 			+ (_copies.Count > 1 ? " this copy (" + _vm.Game.PlatformLabel + ")" : " game");
 	}

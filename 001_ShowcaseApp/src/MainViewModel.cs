@@ -360,13 +360,13 @@ public sealed partial class MainViewModel : ObservableObject
         if (!PlatformOptions.Contains(PlatformFilter))
             PlatformFilter = AllPlatforms;
     }
-    private void OnShowHiddenChanged(bool value)
+    partial void OnShowHiddenChanged(bool value)
     {
         UpdatePlatformOptions();
         RebuildEntries();
     }
-    private void OnSearchTextChanged(string value) => RefreshView();
-    private void OnPlatformFilterChanged(string? value)
+    partial void OnSearchTextChanged(string value) => RefreshView();
+    partial void OnPlatformFilterChanged(string? value)
     {
         // A null from the binding resets the filter; that assignment re-enters this handler with a
         // value, which refreshes.
@@ -376,19 +376,19 @@ public sealed partial class MainViewModel : ObservableObject
             RefreshView();
     }
 
-    private void OnIsStatsViewChanged(bool value)
+    partial void OnIsStatsViewChanged(bool value)
     {
         if (!_restoringSettings)
             _service.Settings.Update(s => s.ShowStats = value);
     }
 
-    private void OnIsListLayoutChanged(bool value)
+    partial void OnIsListLayoutChanged(bool value)
     {
         if (!_restoringSettings)
             _service.Settings.Update(s => s.ListLayout = value);
     }
 
-    private void OnStatsChanged(LibraryStats value)
+    partial void OnStatsChanged(LibraryStats value)
     {
         // PlatformCounts is derived from Stats and raises no change of its own.
         OnPropertyChanged(nameof(PlatformCounts));

@@ -21,24 +21,24 @@ public partial class WebLoginWindow : Window
     /// <summary>
     /// Each public constructor sets exactly one result mode; the other callback stays null.
     /// </summary>
-    public WebLoginWindow(string title, string hint, string startUrl, Func<Uri, bool> isResultRedirect)
-        : this(title, hint, startUrl)
+    public WebLoginWindow(string title, string instructions, string url, Func<Uri, bool> isRedirect)
+        : this(title, instructions, url)
     {
-        _isResultRedirect = isResultRedirect;
+        _isResultRedirect = isRedirect;
     }
 
-    public WebLoginWindow(string title, string hint, string startUrl, Func<CoreWebView2, Task<string?>> readResultFromPage)
-        : this(title, hint, startUrl)
+    public WebLoginWindow(string title, string instructions, string url, Func<CoreWebView2, Task<string?>> probe)
+        : this(title, instructions, url)
     {
-        _readResultFromPage = readResultFromPage;
+        _readResultFromPage = probe;
     }
 
-    private WebLoginWindow(string title, string hint, string startUrl)
+    private WebLoginWindow(string title, string instructions, string url)
     {
         InitializeComponent();
         Title = title;
-        HintText.Text = hint;
-        _startUrl = startUrl;
+        HintText.Text = instructions;
+        _startUrl = url;
 
         Loaded += OnLoaded;
     }

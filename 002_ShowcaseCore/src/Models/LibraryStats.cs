@@ -1,7 +1,11 @@
 namespace Showcase.Core.Models;
 
 /// <summary>How many games a platform family holds.</summary>
-public sealed record PlatformCount(string Platform, int Count);
+public sealed record PlatformCount(string Platform, int Count)
+{
+    /// <summary>The family as written on screen.</summary>
+    public string Name => Platforms.DisplayName(Platform);
+}
 
 /// <summary>Achievement totals over the library.</summary>
 public sealed record AchievementStats(IReadOnlyList<Game> Started, int Unlocked, int Perfect);
