@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using System.Text.Json;
 using Showcase.Core.Storage;
@@ -37,27 +36,17 @@ public sealed class EpicAuth(SettingsStore settings, Func<CancellationToken, Tas
     public bool IsLoggedIn => settings.Load().EpicRefreshToken is not null;
 
     /// <summary>Exchanges a code for tokens and stores the account's display name.</summary>
-    public Task LoginWithCodeAsync(string code, CancellationToken ct) =>
-        TokenAsync([new("grant_type", "authorization_code"), new("code", code.Trim()), new("token_type", "eg1")], ct);
+    public Task LoginWithCodeAsync(string code, CancellationToken ct) => CodeAsync(code.Trim(), ct);
 
     public void Logout() => settings.Update(s => s.EpicRefreshToken = s.EpicAccountId = s.EpicDisplayName = null);
 
     /// <summary>A fresh access token: by refresh, else by a new code from the browser session.</summary>
-    public async Task<string> GetAccessTokenAsync(CancellationToken ct)
-    {
-        string refresh = settings.Load().EpicRefreshToken ?? throw SignInAgain();
-        try
-        {
-            return await TokenAsync([new("grant_type", "refresh_token"), new("refresh_token", refresh), new("token_type", "eg1")], ct);
-        }
-        catch (HttpRequestException e) when (e.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized)
-        {
-            string code = await webCode(ct) ?? throw SignInAgain();
-            return await TokenAsync([new("grant_type", "authorization_code"), new("code", code), new("token_type", "eg1")], ct);
-        }
-    }
+    public Task<string> GetAccessTokenAsync(CancellationToken ct) => Http.RefreshOrCodeAsync(settings.Load().EpicRefreshToken,
+        refresh => TokenAsync([new("grant_type", "refresh_token"), new("refresh_token", refresh), new("token_type", "eg1")], ct),
+        webCode, code => CodeAsync(code, ct), "Epic Games signed you out: sign in to Epic again in Accounts.", ct);
 
-    private static LibrarySyncException SignInAgain() => new("Epic Games signed you out: sign in to Epic again in Accounts.");
+    private Task<string> CodeAsync(string code, CancellationToken ct) =>
+        TokenAsync([new("grant_type", "authorization_code"), new("code", code), new("token_type", "eg1")], ct);
 
     private async Task<string> TokenAsync(KeyValuePair<string, string>[] form, CancellationToken ct)
     {

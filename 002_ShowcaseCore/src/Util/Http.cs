@@ -1,6 +1,8 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Showcase.Core.Sync;
 
 namespace Showcase.Core.Util;
 
@@ -24,6 +26,24 @@ public static class Http
     /// </summary>
     public static bool IsTransient(Exception exception, CancellationToken ct) =>
         exception is HttpRequestException || (exception is OperationCanceledException && !ct.IsCancellationRequested);
+
+    /// <summary>
+    /// Signs in again with a kept refresh token; when the store refuses it, with a fresh code from the
+    /// browser session; with neither, a LibrarySyncException that says <paramref name="signInAgain"/>.
+    /// </summary>
+    public static async Task<T> RefreshOrCodeAsync<T>(string? refreshToken, Func<string, Task<T>> refresh,
+        Func<CancellationToken, Task<string?>> webCode, Func<string, Task<T>> login, string signInAgain, CancellationToken ct)
+    {
+        if (refreshToken is null) throw new LibrarySyncException(signInAgain);
+        try
+        {
+            return await refresh(refreshToken);
+        }
+        catch (HttpRequestException e) when (e.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized)
+        {
+            return await login(await webCode(ct) ?? throw new LibrarySyncException(signInAgain));
+        }
+    }
 
     /// <summary>GETs a JSON answer; a failure status throws HttpRequestException.</summary>
     public static Task<JsonElement> GetJsonAsync(string url, CancellationToken ct, string? authorization = null) =>

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using Showcase.Core.Storage;
 using Showcase.Core.Sync;
@@ -28,26 +27,17 @@ public sealed class XboxAuth(SettingsStore settings, Func<CancellationToken, Tas
     public bool IsLoggedIn => settings.Load().XboxRefreshToken is not null;
 
     /// <summary>Signs in with a code and stores the gamertag.</summary>
-    public Task LoginWithCodeAsync(string code, CancellationToken ct) => SessionAsync([new("code", code.Trim()), new("grant_type", "authorization_code")], ct);
+    public Task LoginWithCodeAsync(string code, CancellationToken ct) => CodeAsync(code.Trim(), ct);
 
     public void Logout() => settings.Update(s => s.XboxRefreshToken = s.XboxUserId = s.XboxGamertag = null);
 
     /// <summary>The Authorization header value and the xuid: by refresh, else by a new code from the browser session.</summary>
-    public async Task<(string Authorization, string Xuid)> GetSessionAsync(CancellationToken ct)
-    {
-        string refresh = settings.Load().XboxRefreshToken ?? throw SignInAgain();
-        try
-        {
-            return await SessionAsync([new("refresh_token", refresh), new("grant_type", "refresh_token")], ct);
-        }
-        catch (HttpRequestException e) when (e.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized)
-        {
-            string code = await webCode(ct) ?? throw SignInAgain();
-            return await SessionAsync([new("code", code), new("grant_type", "authorization_code")], ct);
-        }
-    }
+    public Task<(string Authorization, string Xuid)> GetSessionAsync(CancellationToken ct) => Http.RefreshOrCodeAsync(settings.Load().XboxRefreshToken,
+        refresh => SessionAsync([new("refresh_token", refresh), new("grant_type", "refresh_token")], ct),
+        webCode, code => CodeAsync(code, ct), "Xbox signed you out: sign in to Xbox again in Accounts.", ct);
 
-    private static LibrarySyncException SignInAgain() => new("Xbox signed you out: sign in to Xbox again in Accounts.");
+    private Task<(string Authorization, string Xuid)> CodeAsync(string code, CancellationToken ct) =>
+        SessionAsync([new("code", code), new("grant_type", "authorization_code")], ct);
 
     private async Task<(string Authorization, string Xuid)> SessionAsync(KeyValuePair<string, string>[] grant, CancellationToken ct)
     {
