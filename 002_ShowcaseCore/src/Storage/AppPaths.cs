@@ -6,8 +6,8 @@ namespace Showcase.Core.Storage;
 /// </summary>
 public static class AppPaths
 {
-    /// <summary>The folder that holds the database, the settings and the browser profile.</summary>
-    public static string DataDirectory =>
+    // The folder that holds the database, the settings and the browser profile.
+    private static string DataDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Showcase");
 
     /// <summary>The SQLite library database.</summary>

@@ -5,9 +5,7 @@ namespace Showcase.Core.Sync;
 /// <summary>How one store's sync ended; its text is the status line.</summary>
 public sealed record SyncResult(string Platform, int Count, string? Error = null)
 {
-    public bool Succeeded => Error is null;
-
-    public override string ToString() => Succeeded
+    public override string ToString() => Error is null
         ? $"{Platforms.DisplayName(Platform)}: {Count:N0} games"
         : $"{Platforms.DisplayName(Platform)}: failed: {Error}";
 }
