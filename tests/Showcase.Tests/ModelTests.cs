@@ -15,9 +15,10 @@ public class ModelTests
             G(Platforms.Steam, "the witcher 3 - wild hunt"),
             G(Platforms.Physical, "Mario Kart 8", "Nintendo 3DS"),
             G(Platforms.Epic, "Control"),
+            G(Platforms.Psn, "Control Ⅱ"),
         ]);
 
-        Assert.Equal(3, stacks.Count);
+        Assert.Equal(4, stacks.Count);
         GameStack witcher = stacks.Single(s => s.Copies.Count == 2);
         Assert.Equal(Platforms.Steam, witcher.Primary.Platform);
         Assert.Equal("the witcher 3 - wild hunt", witcher.Title);

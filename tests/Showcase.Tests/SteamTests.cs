@@ -65,6 +65,8 @@ public class SteamTests
         Assert.Equal("Team Cherry", profile.DeveloperText);
         Assert.Equal(2, profile.Screenshots.Count);
         Assert.Empty(profile.Problems);
+        var hades = await service.GetProfileAsync(SteamProvider.NewGame("1145360", "Hades"));
+        Assert.Equal((1, 0, true), (hades.Achievements.Count, hades.UnlockedCount, hades.HasUnlockDates));
     }
 
     [Fact]

@@ -66,6 +66,20 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task A_store_that_times_out_fails_alone_and_the_next_store_still_syncs()
+    {
+        var service = TestHost.NewService(
+            webToken: _ => Task.FromException<Showcase.Core.Steam.SteamWebToken?>(new TaskCanceledException("The request timed out.")),
+            nintendoPage: (_, _) => Task.FromResult<string?>(Page(("t1", "Metroid Dread"))));
+        service.Settings.Update(s => { s.SteamWebSignIn = true; s.SteamId = "76561198000000001"; s.NintendoWebSignIn = true; });
+
+        var results = await service.SyncAllAsync(TestHost.NoProgress, CancellationToken.None);
+
+        Assert.Equal(["Steam: failed: The request timed out.", "Nintendo: 1 games"], results.Select(r => r.ToString()));
+        Assert.Equal([Platforms.Nintendo], service.Library.GetLastSuccessfulSyncs().Keys);
+    }
+
+    [Fact]
     public void A_timeout_is_transient_but_a_requested_cancellation_is_not()
     {
         Assert.True(Http.IsTransient(new TaskCanceledException(), CancellationToken.None));

@@ -19,5 +19,6 @@ public sealed class GameProfile
 
     public int UnlockedCount => Achievements.Count(a => a.Unlocked);
 
-    public bool HasUnlockDates => Achievements.Any(a => a.UnlockedAt is not null);
+    /// <summary>False only when achievements are unlocked and none of them carries a date.</summary>
+    public bool HasUnlockDates => UnlockedCount == 0 || Achievements.Any(a => a.UnlockedAt is not null);
 }

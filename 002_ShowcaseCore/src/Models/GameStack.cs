@@ -36,10 +36,10 @@ public sealed class GameStack
             .Select(group => new GameStack([.. group.OrderBy(c => Platforms.Rank(c.Family))])),
     ];
 
-    // Letters and digits only, lower-cased; a title with none keeps its own text as the key.
+    // Letters and numbers (Ⅱ too) only, lower-cased; a title with none keeps its own text as the key.
     private static string Key(string title)
     {
-        string key = new([.. title.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant)]);
+        string key = new([.. title.Where(c => char.IsLetter(c) || char.IsNumber(c)).Select(char.ToLowerInvariant)]);
         return key.Length > 0 ? key : title;
     }
 }

@@ -5,6 +5,7 @@ using Showcase.Core.Nintendo;
 using Showcase.Core.Psn;
 using Showcase.Core.Steam;
 using Showcase.Core.Storage;
+using Showcase.Core.Util;
 using Showcase.Core.Xbox;
 
 namespace Showcase.Core.Sync;
@@ -61,7 +62,8 @@ public sealed class SyncService
 
     /// <summary>
     /// Fetches one store's games and stores them with the sync time. A store's refusal or a network
-    /// failure becomes a failed result (no time recorded); cancellation propagates.
+    /// failure or timeout becomes a failed result (no time recorded); a cancellation that
+    /// <paramref name="ct"/> asked for propagates.
     /// </summary>
     public async Task<SyncResult> SyncAsync(ILibraryProvider provider, IProgress<string> progress, CancellationToken ct)
     {
@@ -72,7 +74,7 @@ public sealed class SyncService
             Library.ReplacePlatformGames(provider.Platform, games, DateTimeOffset.UtcNow);
             return new SyncResult(provider.Platform, games.Count);
         }
-        catch (Exception e) when (e is LibrarySyncException or HttpRequestException)
+        catch (Exception e) when (e is LibrarySyncException || Http.IsTransient(e, ct))
         {
             return new SyncResult(provider.Platform, 0, e.Message);
         }
