@@ -21,17 +21,7 @@ public sealed class EpicAuth(SettingsStore settings, Func<CancellationToken, Tas
     public static string LoginUrl { get; } = "https://www.epicgames.com/id/login?redirectUrl=" + Uri.EscapeDataString(AccountRedirect);
 
     /// <summary>The authorizationCode of the redirect page's JSON; null when it is null, absent or not that JSON.</summary>
-    public static string? ExtractCode(string text)
-    {
-        try
-        {
-            return JsonDocument.Parse(text.Trim()).RootElement.Str("authorizationCode");
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-    }
+    public static string? ExtractCode(string text) => Http.ParseJson(text).Str("authorizationCode");
 
     public bool IsLoggedIn => settings.Load().EpicRefreshToken is not null;
 

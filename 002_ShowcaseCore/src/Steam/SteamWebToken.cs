@@ -34,15 +34,6 @@ public sealed record SteamWebToken(string Token, string SteamId, DateTimeOffset 
     }
 
     /// <summary>The token of the points-summary config page (<c>data.webapi_token</c>), or null.</summary>
-    public static SteamWebToken? FromConfigResponse(string pageText)
-    {
-        try
-        {
-            return Parse(JsonDocument.Parse(pageText).RootElement.Prop("data").Str("webapi_token"));
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-    }
+    public static SteamWebToken? FromConfigResponse(string pageText) =>
+        Parse(Http.ParseJson(pageText).Prop("data").Str("webapi_token"));
 }

@@ -71,6 +71,19 @@ public static class Http
         }
     }
 
+    /// <summary>The JSON of a page's text; an undefined element when the text is not JSON.</summary>
+    public static JsonElement ParseJson(string text)
+    {
+        try
+        {
+            return JsonDocument.Parse(text).RootElement;
+        }
+        catch (JsonException)
+        {
+            return default;
+        }
+    }
+
     /// <summary>A query value of an address, or null when it is missing or empty.</summary>
     public static string? QueryValue(Uri uri, string name) =>
         uri.Query.TrimStart('?').Split('&').Select(p => p.Split('=', 2))
