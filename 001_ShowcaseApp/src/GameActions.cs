@@ -20,7 +20,7 @@ public static class GameActions
     {
         "steam" => "steam://nav/games/details/" + Uri.EscapeDataString(game.ExternalId ?? ""),
         "gog" => "goggalaxy://openGameView/" + Uri.EscapeDataString(game.ExternalId ?? ""),
-        "epic" => "com.epicgames.launcher://apps/" + Uri.EscapeDataString(game.ExternalId) + "?action=launch&silent=true",
+        "epic" => "com.epicgames.launcher://apps/" + Uri.EscapeDataString(game.ExternalId ?? "") + "?action=launch&silent=true",
         "xbox" when !string.IsNullOrEmpty(game.ClientId) => "msxbox://game/?productId=" + Uri.EscapeDataString(game.ClientId),
         _ => null,
     };
