@@ -12,7 +12,7 @@ public partial class GameProfileWindow
 {
 	private readonly SyncService _service;
 	private readonly IReadOnlyList<Game> _copies;
-	private GameProfileViewModel _vm;
+	private GameProfileViewModel _vm = null!;
 
 	public Dictionary<Game, bool> HiddenChanges { get; } = new();
 

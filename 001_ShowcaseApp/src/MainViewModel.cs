@@ -181,7 +181,7 @@ public sealed partial class MainViewModel : ObservableObject
     private bool HasSelection() => SelectedEntry is not null;
 
     [RelayCommand(CanExecute = nameof(SelectedCanLaunch))]
-    private void OpenInLauncher() => GameActions.OpenInLauncher(LaunchableCopy);
+    private void OpenInLauncher() => GameActions.OpenInLauncher(LaunchableCopy!);
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
     private void OpenProfile() => ProfileRequested?.Invoke(SelectedEntry!);
@@ -366,7 +366,7 @@ public sealed partial class MainViewModel : ObservableObject
         RebuildEntries();
     }
     partial void OnSearchTextChanged(string value) => RefreshView();
-    partial void OnPlatformFilterChanged(string? value)
+    partial void OnPlatformFilterChanged(string value)
     {
         // A null from the binding resets the filter; that assignment re-enters this handler with a
         // value, which refreshes.

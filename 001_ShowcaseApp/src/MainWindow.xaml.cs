@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         if (profile.HiddenChanges.Count == 0) _vm.Reload();
     }
 
-    private void EditPhysical(Game game)
+    private void EditPhysical(Game? game)
     {
         var edit = new AddGameWindow(App.Service.Library, game) { Owner = this };
         // The flag is true when no existing game was given.

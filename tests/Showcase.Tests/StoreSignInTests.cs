@@ -74,7 +74,7 @@ public class EpicTests
     public async Task A_refused_refresh_signs_in_again_with_a_browser_code_or_fails_without_one()
     {
         string? webCode = "EPIC-CODE-1";
-        var service = TestHost.NewService(epicWebCode: _ => Task.FromResult(webCode));
+        var service = TestHost.NewService(epicWebCode: _ => Task.FromResult<string?>(webCode));
         service.Settings.Update(s => s.EpicRefreshToken = "refresh-expired");
 
         Assert.Equal(3, (await service.SyncAsync(Platforms.Epic)).Count);
