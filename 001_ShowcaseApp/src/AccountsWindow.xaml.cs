@@ -25,6 +25,8 @@ public partial class AccountsWindow : Window
     {
         InitializeComponent();
         _service = service;
+        // Controls exist only after InitializeComponent, and every Update*Status call below reads
+        // _service, so both assignments must come before the status refreshes.
 
         var s = service.Settings.Load();
         // Missing settings are shown as empty text, so Save_Click's comparison with the stored
@@ -49,7 +51,7 @@ public partial class AccountsWindow : Window
         System.Windows.Controls.TextBlock text,
         System.Windows.Controls.Button signIn,
         System.Windows.Controls.Button signOut,
-        System.Windows.FrameworkElement dot,
+        FrameworkElement dot,
         bool signedIn,
         string signedInText,
         string signInLabel,
@@ -64,11 +66,9 @@ public partial class AccountsWindow : Window
 
     /// <summary>Runs one store's sign-in: disables the window, maps the expected
     /// failures to a message box, and always refreshes the store's status.</summary>
-    private async System.Threading.Tasks.Task CompleteLoginAsync(
-        string store, Func<System.Threading.Tasks.Task> login, Action updateStatus)
+    private async Task CompleteLoginAsync(
+        string store, Func<Task> login, Action updateStatus)
     {
-        // Controls exist only after InitializeComponent, and every Update*Status call below reads
-        // _service, so both assignments must come before the status refreshes.
         IsEnabled = false;
         try
         {
@@ -96,8 +96,8 @@ public partial class AccountsWindow : Window
 
     /// <summary>Forgets the stored login, then clears the store's embedded-browser
     /// data.</summary>
-    private static async System.Threading.Tasks.Task SignOutAsync(
-        Action forget, Func<System.Threading.Tasks.Task> browserSignOut, Action updateStatus)
+    private static async Task SignOutAsync(
+        Action forget, Func<Task> browserSignOut, Action updateStatus)
     {
         // The stored login is dropped before the browser clear, so it is gone even if the clear
         // throws; that exception still reaches the click handler after the status refresh.
@@ -396,7 +396,7 @@ public partial class AccountsWindow : Window
 
     private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
     {
-        Showcase.App.GameActions.Open(e.Uri.AbsoluteUri);
+        GameActions.Open(e.Uri.AbsoluteUri);
         // Marks the event handled so it is not routed any further once the link has been opened.
         e.Handled = true;
     }

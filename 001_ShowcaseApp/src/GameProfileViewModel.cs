@@ -62,14 +62,14 @@ public sealed partial class GameProfileViewModel : ObservableObject
 
     [ObservableProperty] public partial string? Error { get; set; }
 
-    public async System.Threading.Tasks.Task LoadAsync()
+    public async Task LoadAsync()
     {
         IsLoading = true;
         try
         {
-            Profile = await service.GetProfileAsync(Game, System.Threading.CancellationToken.None);
+            Profile = await service.GetProfileAsync(Game, CancellationToken.None);
         }
-        catch (Exception error) when (error is System.Net.Http.HttpRequestException or LibrarySyncException or System.Threading.Tasks.TaskCanceledException)
+        catch (Exception error) when (error is System.Net.Http.HttpRequestException or LibrarySyncException or TaskCanceledException)
         {
             // Only these three exception types become a message. On a failed load Profile keeps
             // its previous value.

@@ -102,7 +102,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// The started games, rebuilt whenever Stats is replaced.
     /// </summary>
-    [ObservableProperty] public partial IReadOnlyList<Showcase.App.AchievedGame> AchievedGames { get; set; } = [];
+    [ObservableProperty] public partial IReadOnlyList<AchievedGame> AchievedGames { get; set; } = [];
 
     /// <summary>What the box shows above the list.</summary>
     private void UpdateSummary()
